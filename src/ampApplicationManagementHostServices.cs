@@ -20,7 +20,7 @@ namespace ampHost
                 {
                     // The users file always sits beside the host app as exnUsers.mdb with an empty
                     // password, whatever dsSpec held before.
-                    dsSpec.Filename = UsersDBFolder + "\\exnUsers.mdb";
+                    dsSpec.Filename = System.IO.Path.Combine(UsersDBFolder, "exnUsers.mdb");
                     dsSpec.ProjectsDBPassword = "";
                     m_Datastore = ILVSLib.Datastores.Datastores.CreateDatastore(
                         OleDbDatastore.PrepareConnectionString(dsSpec.Filename, dsSpec.ProjectsDBPassword), ConnectionType.OleDb);
