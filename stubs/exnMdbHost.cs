@@ -111,7 +111,7 @@ namespace exnMdbHost
             var qnts = Datastore.CreateAndLoadDatatable("qnts", "Select WPGID, Sum([Value]) From alcPMMeasurementWPs Group By WPGID", txn)
                 .AsEnumerable().ToDictionary(row => row[0].ToString(), row => row[1]);
             foreach (DataRow row in table.Rows)
-                if (qnts.ContainsKey(row[keyColumn].ToString())) row["Qnt"] = qnts[row[keyColumn].ToString()];
+                if (qnts.TryGetValue(row[keyColumn].ToString(), out object qnt)) row["Qnt"] = qnt;
         }
         // The stand-in's tables are made at their newest shape, so the host's steps have nothing to change.
         protected void exnDBVer1_000To1_001() { }
