@@ -194,11 +194,11 @@ namespace ampHost
                                 string.Format("Select ULGID From alcUL Where Abs(Datediff('n',ULLA,NOW())) > 2"));
             if (UnusingUsers.Rows.Count == 0) return;
             string[] where = { "", "" };
-            foreach (DataRow usrfmadd in UnusingUsers.Rows)
+            foreach (DataRow unusingUser in UnusingUsers.Rows)
             {
                 // alcUL is matched by ULGID and alcObjectsInUse by UserId, both using the same
                 // user GID, so two OR lists are built.
-                string usrgid = GuidToStr(new Guid(usrfmadd["ULGID"].ToString()));
+                string usrgid = GuidToStr(new Guid(unusingUser["ULGID"].ToString()));
                 where[0] += string.Format("{0}{1}",
                     where[0] == "" ? "" : " OR ",
                     string.Format("(ULGID = {0})", usrgid));

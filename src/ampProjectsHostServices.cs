@@ -165,11 +165,11 @@ namespace ampHost
                 // Fills the Qnt of the group and item rows from their measurements, keyed by
                 // WPGID.
                 UpdateWBSMeasurementQnts(unassignedWBSItemsTable, null, "WPGID");
-                var query1 = (from wp in unassignedWBSItemsTable.AsEnumerable() select wp).Concat(
+                var wpsAndMeasurements = (from wp in unassignedWBSItemsTable.AsEnumerable() select wp).Concat(
                               from msrmnt in WBSItemsTable.AsEnumerable() select msrmnt);
                 // CopyToDataTable throws on an empty sequence, so the empty loaded table is kept
                 // instead.
-                if (query1.Count() > 0) WBSItemsTable = query1.CopyToDataTable<DataRow>();
+                if (wpsAndMeasurements.Count() > 0) WBSItemsTable = wpsAndMeasurements.CopyToDataTable<DataRow>();
                 else WBSItemsTable = unassignedWBSItemsTable;
             }
             WBSItemsTable.TableName = DataItem.wpsmeasurements.ToString();
