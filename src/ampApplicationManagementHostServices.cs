@@ -55,7 +55,8 @@ namespace ampHost
             {
                 string fullLibPath = ilLIB.ReadToken("HostApp", dsSpec.ServiceSpecificFlags, ";");
                 if (!string.IsNullOrEmpty(fullLibPath)) return System.IO.Path.GetDirectoryName(fullLibPath);
-                else return ILStandardLIB.ilStandardLIB.ApplicationFolder;            }
+                else return ILStandardLIB.ilStandardLIB.ApplicationFolder;
+            }
         }
         public override string GuidToStr(Guid guid)
         {
