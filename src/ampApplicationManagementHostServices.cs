@@ -139,7 +139,7 @@ namespace ampHost
         }
         protected override void CommitObjectsTrans(object txn, bool removeGlobalLock)
         {
-            if (txn is System.Data.OleDb.OleDbTransaction)
+            if (txn is System.Data.OleDb.OleDbTransaction objTxn)
             {
                 try
                 {
@@ -149,16 +149,16 @@ namespace ampHost
                 }
                 finally
                 {
-                    System.Data.OleDb.OleDbConnection txnConnection = (txn as System.Data.OleDb.OleDbTransaction).Connection;
-                    (txn as System.Data.OleDb.OleDbTransaction).Commit();
-                    (txn as System.Data.OleDb.OleDbTransaction).Dispose();
+                    System.Data.OleDb.OleDbConnection txnConnection = objTxn.Connection;
+                    objTxn.Commit();
+                    objTxn.Dispose();
                     txnConnection.Close();
                 }
             }
         }
         protected override void RollbackObjectsTrans(object txn, bool removeGlobalLock)
         {
-            if (txn is System.Data.OleDb.OleDbTransaction)
+            if (txn is System.Data.OleDb.OleDbTransaction objTxn)
             {
                 try
                 {
@@ -166,9 +166,9 @@ namespace ampHost
                 }
                 finally
                 {
-                    System.Data.OleDb.OleDbConnection txnConnection = (txn as System.Data.OleDb.OleDbTransaction).Connection;
-                    (txn as System.Data.OleDb.OleDbTransaction).Rollback();
-                    (txn as System.Data.OleDb.OleDbTransaction).Dispose();
+                    System.Data.OleDb.OleDbConnection txnConnection = objTxn.Connection;
+                    objTxn.Rollback();
+                    objTxn.Dispose();
                     txnConnection.Close();
                 }
             }
@@ -192,7 +192,7 @@ namespace ampHost
         public override void DeleteInactiveUsers()
         {
             DataTable UnusingUsers = Datastore.CreateAndLoadDatatable("temp", 
-                                string.Format("Select ULGID From alcUL Where Abs(Datediff('n',ULLA,NOW())) > 2"));
+                                "Select ULGID From alcUL Where Abs(Datediff('n',ULLA,NOW())) > 2");
             if (UnusingUsers.Rows.Count == 0) return;
             string[] where = { "", "" };
             foreach (DataRow unusingUser in UnusingUsers.Rows)

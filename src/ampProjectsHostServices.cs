@@ -135,7 +135,6 @@ namespace ampHost
             WBSItemsTable.Columns["WPGID"].ReadOnly = false;
 
             foreach (DataRow wbsItem in WBSItemsTable.Rows) wbsItem["WPGID"] = Guid.NewGuid();
-            var unassignedWBSItemsTable = WBSItemsTable;
             // Groups and items are added only for the full tree; a single-measurement load returns
             // just the measurement rows.
             if (prms == null)
@@ -161,7 +160,7 @@ namespace ampHost
                     "Inner Join alcPMWPsInterfaceToAMP as groups " +
                     "On (groups.AMPId = YM.MASTERSNO)) Where (alcPMWPsInterfaceToAMP.WPType = {1}) and (groups.WPType = {2})",
                     GuidToStr(Guid.Empty), WPType, GroupType);
-                unassignedWBSItemsTable = Datastore.CreateAndLoadDatatable("wps", WBSItemsSelect, txn);
+                var unassignedWBSItemsTable = Datastore.CreateAndLoadDatatable("wps", WBSItemsSelect, txn);
                 // Fills the Qnt of the group and item rows from their measurements, keyed by
                 // WPGID.
                 UpdateWBSMeasurementQnts(unassignedWBSItemsTable, null, "WPGID");
