@@ -77,7 +77,7 @@ namespace ILVSLib.Datastores
         // Work with a transaction runs on its connection; otherwise on a connection of its own.
         T Run<T>(object txn, Func<OleDbConnection, T> work)
         {
-            if (txn is OleDbTransaction) return work((txn as OleDbTransaction).Connection);
+            if (txn is OleDbTransaction transaction) return work(transaction.Connection);
             var connection = new OleDbConnection(conString);
             connection.Open();
             try
